@@ -102,7 +102,7 @@ namespace RaltaBex
             }
         }
 
-        private static bool IsInstalled()
+        internal static bool IsInstalled()
         {
             // Both the native and the 32-bit registry views are checked under HKLM, because a
             // machine-wide install may be registered in either.
