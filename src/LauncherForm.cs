@@ -94,7 +94,6 @@ namespace RaltaBex
             FormBorderStyle = FormBorderStyle.FixedSingle;
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
-            DoubleBuffered = true;
 
             LoadSettings();
             _curDefault = LoadCursor("cursor.cur");
