@@ -50,6 +50,8 @@ namespace RaltaBex
             // differ only in case collapse to one entry, and the last one wins.
             foreach (var f in looseFiles)
                 insertMap[SearchName(Path.GetFileName(f))] = f;
+            // An entry that a loose file replaces keeps the archive's own name, folder and case.
+            var replacedNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
             string tmpPath = pakPath + ".tmp";
             try
@@ -94,12 +96,14 @@ namespace RaltaBex
                             // Keep this entry — read its data when writing
                             existing.Add(new ExistingEntry
                             {
-                                Name = searchname,
+                                Name = name,
                                 DataOffset = dataOffset,
                                 DataSize = storedSize,
                                 Flag1 = f1, Flag2 = f2, Flag3 = f3, Flag4 = f4
                             });
                         }
+                        else
+                            replacedNames[searchname] = name;
                     }
                 }
 
@@ -130,7 +134,8 @@ namespace RaltaBex
                     // Write new/replacement entries
                     foreach (var kv in insertMap)
                     {
-                        WriteEntryFromFile(bw, dst, kv.Key, kv.Value);
+                        WriteEntryFromFile(bw, dst,
+                            replacedNames.TryGetValue(kv.Key, out var archiveName) ? archiveName : kv.Key, kv.Value);
                         replaced++;
                     }
                 }

@@ -148,7 +148,7 @@ namespace RaltaBex
             // The clip keeps the hex pattern out from under buttons and panels. Labels are left
             // out of the exclusion because their background is transparent, so the pattern shows
             // behind their text.
-            var region = new Region(new System.Drawing.Rectangle(0, 0, Width, Height));
+            using var region = new Region(new System.Drawing.Rectangle(0, 0, Width, Height));
             foreach (Control c in Controls)
             {
                 if (c.Visible && c is not Label)
@@ -213,7 +213,17 @@ namespace RaltaBex
         private void ShowStep(int step)
         {
             _step = step;
+            // Cleared controls keep their window handles and their own fonts until disposed. The
+            // divider has no font of its own and shows the panel's, which stays.
+            var oldControls = new Control[_pnlSteps.Controls.Count];
+            _pnlSteps.Controls.CopyTo(oldControls, 0);
+            var oldFonts = Array.ConvertAll(oldControls, c => c.Font);
             _pnlSteps.Controls.Clear();
+            for (int i = 0; i < oldControls.Length; i++)
+            {
+                oldControls[i].Dispose();
+                if (oldFonts[i] != _pnlSteps.Font) oldFonts[i].Dispose();
+            }
 
             _lblTitle.Text = T(35);
             _lblNote.Text = T(39);

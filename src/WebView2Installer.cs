@@ -47,8 +47,8 @@ namespace RaltaBex
                 };
                 progressForm.Controls.Add(lbl);
                 progressForm.Show();
-                // The UI thread blocks on the download and installer below, so messages are pumped
-                // by hand to let the progress window paint.
+                // The UI thread stays busy with the download and installer below, so messages are
+                // pumped by hand to let the progress window paint.
                 Application.DoEvents();
 
                 string tempPath = Path.Combine(Path.GetTempPath(), BOOTSTRAPPER_NAME);
@@ -60,9 +60,15 @@ namespace RaltaBex
                         lbl.Text = $"Downloading WebView2 installer... {e.ProgressPercentage}%";
                         Application.DoEvents();
                     };
-                    // The wait blocks the UI thread. Progress text updates only through the
-                    // DoEvents call inside the handler.
-                    client.DownloadFileTaskAsync(new Uri(BOOTSTRAPPER_URL), tempPath).Wait();
+                    // The client posts its progress and completion events to this thread, so it
+                    // pumps messages until the download ends; a plain Wait would never return.
+                    var download = client.DownloadFileTaskAsync(new Uri(BOOTSTRAPPER_URL), tempPath);
+                    while (!download.IsCompleted)
+                    {
+                        Application.DoEvents();
+                        System.Threading.Thread.Sleep(10);
+                    }
+                    download.Wait();
                 }
 
                 lbl.Text = "Installing... this may take a minute.";

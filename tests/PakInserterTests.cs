@@ -36,12 +36,13 @@ namespace RaltaBex.Tests
 
             Assert.Equal(2, PakInserter.InsertFolder(_pak, _loose));
 
+            // Kept and replaced entries keep the archive's names, folder and case included.
             var entries = ReadPak(_pak).ToDictionary(e => e.Name);
             Assert.Equal(3, entries.Count);
-            Assert.Equal(new uint[] { 1, 2, 3, 4 }, entries["keep.bin"].Flags);
-            Assert.Equal(new byte[] { 1, 2, 3 }, entries["keep.bin"].Data);
-            Assert.Equal(new uint[4], entries["tex.dds"].Flags);
-            Assert.Equal(new byte[] { 4, 4, 4, 4 }, entries["tex.dds"].Data);
+            Assert.Equal(new uint[] { 1, 2, 3, 4 }, entries["Data/Keep.bin"].Flags);
+            Assert.Equal(new byte[] { 1, 2, 3 }, entries["Data/Keep.bin"].Data);
+            Assert.Equal(new uint[4], entries["Data/Tex.DDS"].Flags);
+            Assert.Equal(new byte[] { 4, 4, 4, 4 }, entries["Data/Tex.DDS"].Data);
             Assert.Equal("new", Encoding.ASCII.GetString(entries["new.txt"].Data));
         }
 
