@@ -53,9 +53,7 @@ namespace RaltaBex
         private const string GAME_EXE = "Game.exe";
         private const string PATCH_NOTES_FILE = "patchnotes.html";
 
-        private static readonly string[] _langCodes = { "en", "jp", "kr", "zh" };
-
-        // Index -> text in en/jp/kr/zh order.
+        // Index -> text in the order of SetupWizard._langCodes (en/jp/kr/zh).
         private static readonly Dictionary<int, string[]> _texts = new Dictionary<int, string[]>
         {
             [0] = new[] { "Start", "スタート", "시작", "开始" },
@@ -137,7 +135,7 @@ namespace RaltaBex
 
         internal string T(int i)
         {
-            int lang = Array.IndexOf(_langCodes, _currentLang);
+            int lang = Array.IndexOf(SetupWizard._langCodes, _currentLang);
             return _texts[i][lang < 0 ? 0 : lang];
         }
 

@@ -19,7 +19,7 @@ namespace RaltaBex
         /// Index-aligned with _langLabels; the code at position i is what is stored in
         /// _parent._currentLang when label i is clicked.
         /// </summary>
-        private readonly string[] _langCodes = { "en", "jp", "kr", "zh" };
+        internal static readonly string[] _langCodes = { "en", "jp", "kr", "zh" };
         private readonly string[] _langLabels = { "English", "日本語", "한국어", "中文" };
         private readonly LauncherForm _parent;
         private int _step;
