@@ -128,7 +128,7 @@ namespace RaltaBex
                 notes.Source = new Uri(Path.Combine(_baseDir, PATCH_NOTES_FILE));
             }
 
-            SetSkinPublic(_skinIndex);
+            SetSkin(_skinIndex);
             ApplyTexts();
             ApplyCursorsToControls();
         }
@@ -146,7 +146,7 @@ namespace RaltaBex
             _charImage = File.Exists(path) ? Image.FromFile(path) : null;
         }
 
-        internal void SetSkinPublic(int index)
+        internal void SetSkin(int index)
         {
             _skinIndex = index;
             LoadCharImage();

@@ -309,7 +309,7 @@ namespace RaltaBex
                     // Besides updating the parent, the wizard's own accent colours are recoloured
                     // by hand, because the controls built in Build() are not re-created by
                     // ShowStep.
-                    _parent.SetSkinPublic(idx);
+                    _parent.SetSkin(idx);
                     var p2 = LauncherForm.Skins[idx];
                     _btnBorderColor = p2.Accent;
                     _btnNext.ForeColor = p2.Accent;
