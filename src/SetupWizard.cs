@@ -1,10 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.IO.Compression;
-using System.Management;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace RaltaBex
 {
