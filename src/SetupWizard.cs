@@ -307,11 +307,10 @@ namespace RaltaBex
                     // by hand, because the controls built in Build() are not re-created by
                     // ShowStep.
                     _parent.SetSkin(idx);
-                    var p2 = LauncherForm.Skins[idx];
-                    _btnBorderColor = p2.Accent;
-                    _btnNext.ForeColor = p2.Accent;
-                    _btnNext.BackColor = Color.FromArgb(35, p2.Accent.R, p2.Accent.G, p2.Accent.B);
-                    _lblTitle.ForeColor = p2.AccentLight;
+                    _btnBorderColor = p.Accent;
+                    _btnNext.ForeColor = p.Accent;
+                    _btnNext.BackColor = Color.FromArgb(35, p.Accent.R, p.Accent.G, p.Accent.B);
+                    _lblTitle.ForeColor = p.AccentLight;
                     ShowStep(1);
                     Invalidate();
                 };
