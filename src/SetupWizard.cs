@@ -324,8 +324,8 @@ namespace RaltaBex
             // Leaves room below the last skin row before the options header starts.
             y += 38;
 
-            var lblS = new Label { Text = T(41), Location = new System.Drawing.Point(10, y), Size = new System.Drawing.Size(360, 16), Font = new System.Drawing.Font("Arial", 7.5f, FontStyle.Bold), ForeColor = Color.FromArgb(80, 195, 155, 60), BackColor = Color.Transparent };
-            _pnlSteps.Controls.Add(lblS);
+            var lblOptions = new Label { Text = T(41), Location = new System.Drawing.Point(10, y), Size = new System.Drawing.Size(360, 16), Font = new System.Drawing.Font("Arial", 7.5f, FontStyle.Bold), ForeColor = Color.FromArgb(80, 195, 155, 60), BackColor = Color.Transparent };
+            _pnlSteps.Controls.Add(lblOptions);
             y += 18;
             var div = new Panel { Location = new System.Drawing.Point(10, y), Size = new System.Drawing.Size(360, 1), BackColor = Color.FromArgb(30, 195, 155, 60) };
             _pnlSteps.Controls.Add(div);
